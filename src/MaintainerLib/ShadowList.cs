@@ -59,7 +59,10 @@ namespace Ixrodor
 		public void Clear()
 		{
 			lock (master)
+			{
 				master.Clear();
+				shadow = new T[0];
+			}
 		}
 
 		/// <summary>

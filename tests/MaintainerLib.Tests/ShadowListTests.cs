@@ -5,7 +5,7 @@ namespace Ixrodor.Tests
 	public class ShadowListTests
 	{
 		[Fact]
-		public void SnapshotFollowsAddRemoveAndPurse()
+		public void SnapshotFollowsAddRemovePurseAndClear()
 		{
 			var list = new ShadowList<string>();
 			Assert.True(list.Add("a"));
@@ -18,6 +18,11 @@ namespace Ixrodor.Tests
 			Assert.Equal(new[] { "B" }, list.ToArrayLocked(x => x.ToUpper()));
 
 			Assert.Equal(new[] { "b" }, list.PurseList());
+			Assert.Empty(list.GetShadowList());
+			Assert.Empty(list.ToArrayLocked(x => x));
+
+			list.Add("c");
+			list.Clear();
 			Assert.Empty(list.GetShadowList());
 			Assert.Empty(list.ToArrayLocked(x => x));
 		}
