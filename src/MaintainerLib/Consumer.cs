@@ -10,7 +10,7 @@ namespace Ixrodor
 	public abstract class Consumer<T> : Actor where T : class
 	{
 		private readonly Queue<T> queue = new Queue<T>();
-		private readonly System.Threading.EventWaitHandle signal = Chronos.CreateAutoResetEvent(false);
+		private readonly System.Threading.EventWaitHandle signal = new System.Threading.AutoResetEvent(false);
 
 		/// <summary>
 		/// 하위 클래스에서 큐에서 꺼낸 객체를 처리합니다.

@@ -8,7 +8,7 @@ namespace Ixrodor
 	/// </summary>
 	public abstract class Maintainer : Actor
 	{
-		private readonly EventWaitHandle signal = Chronos.CreateAutoResetEvent(false);
+		private readonly EventWaitHandle signal = new AutoResetEvent(false);
 
 		/// <summary>
 		/// 하위 클래스에서 생성자를 사용할 수 있도록 기본 생성자를 제공하나, 쓰임새가 코드로 명시되어 있지 않습니다.
