@@ -105,11 +105,11 @@ namespace Ixrodor
 				}
 
 				IncrementTaskCount();
-				item.ShutdownCompleted += session_ShutdownCompleted;
+				item.ShutdownCompleted += item_ShutdownCompleted;
 
 				if (!item.StartOrDestroy())
 				{
-					item.ShutdownCompleted -= session_ShutdownCompleted;
+					item.ShutdownCompleted -= item_ShutdownCompleted;
 					list.Remove(item);
 					DecrementTaskCount();
 					return false;
@@ -167,12 +167,12 @@ namespace Ixrodor
 			return count;
 		}
 
-		void session_ShutdownCompleted(AsyncWorker sender)
+		void item_ShutdownCompleted(AsyncWorker sender)
 		{
-			var tcp = (T)sender;
-			tcp.ShutdownCompleted -= session_ShutdownCompleted;
-			OnItemShutdownCompleted(tcp);
-			RemoveAndShutdownItem(tcp);
+			var item = (T)sender;
+			item.ShutdownCompleted -= item_ShutdownCompleted;
+			OnItemShutdownCompleted(item);
+			RemoveAndShutdownItem(item);
 			DecrementTaskCount();
 		}
 
